@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ModForge.Windows
+{
+    public partial class App : Application
+    {
+    }
+}
