@@ -237,7 +237,7 @@ public partial class MainWindow : Window
         ContentHost.Children.Add(Card(hasCmsApi ? "NATIVE WORKSPACE AVAILABLE" : "CURRENT SERVER WORKSPACE",
             detail + (hasCmsApi ? "" : "\n\nNative mutations remain disabled until this installation advertises the secured CMS administration API.")));
         var button = new Button{Content="OPEN CURRENT CMS WORKSPACE",HorizontalAlignment=HorizontalAlignment.Left};
-        button.Click += (_,_) => OpenServer("admin/cms.php?section=media");
+        button.Click += (_,_) => OpenCmsWorkspace("admin/cms.php?section=media", "MEDIA LIBRARY");
         ContentHost.Children.Add(button);
     }
 
