@@ -139,6 +139,7 @@ public partial class MainWindow : Window
             DefaultBackgroundColor = System.Drawing.Color.FromArgb(7,4,12)
         };
         ContentHost.Children.Add(browser);
+        browser.Unloaded += (_, _) => browser.Dispose();
         // Each embedded surface gets its own user-data folder, so the profile and page-library
         // browsers keep separate WebView2 environments.
         var profileData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModForge","WebView2","ProfileSurface");
@@ -204,6 +205,7 @@ public partial class MainWindow : Window
             DefaultBackgroundColor = System.Drawing.Color.FromArgb(7,4,12)
         };
         ContentHost.Children.Add(browser);
+        browser.Unloaded += (_, _) => browser.Dispose();
         var data = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModForge","WebView2","PageLibrary");
         Directory.CreateDirectory(data);
         var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, data);

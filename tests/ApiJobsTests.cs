@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using ModForge.Windows.Services;
 using Xunit;
 
@@ -48,9 +49,12 @@ public sealed class ApiJobsTests(NodeFixture node) : IClassFixture<NodeFixture>
     {
         await using var other = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
         other.MapGet("/site/api/discovery.php", () => new { product = "Another CMS" });
+        other.MapGet("/gateway/api/discovery.php", () => Results.Content("<html>Bad Gateway</html>", "text/html", statusCode: 502));
         await other.StartAsync();
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new ModForgeApi().DiscoverAsync(other.Urls.First() + "/site"));
         Assert.Equal("This server is not a compatible ModForge CMS node.", error.Message);
+        error = await Assert.ThrowsAsync<InvalidOperationException>(() => new ModForgeApi().DiscoverAsync(other.Urls.First() + "/gateway"));
+        Assert.Equal("Server request failed (502).", error.Message);
     }
 
     [Fact]

@@ -85,10 +85,10 @@ public sealed class ModForgeApi
     }
     private async Task<JsonObject> GetRoot(Uri uri){using var res=await _http.GetAsync(uri);var root=await Parse(res);if(!res.IsSuccessStatusCode)throw ApiError(root,res.StatusCode);return root;}
     /// <summary>
-    /// A body that parses to an array or literal becomes an empty object, so ApiError falls back to
-    /// the status-code message.
+    /// A body that is empty, not JSON, or parses to an array or literal becomes an empty object, so
+    /// ApiError falls back to the status-code message.
     /// </summary>
-    private static async Task<JsonObject> Parse(HttpResponseMessage res)=>(await res.Content.ReadAsStringAsync()) is string t && JsonNode.Parse(t) is JsonObject o?o:new JsonObject();
+    private static async Task<JsonObject> Parse(HttpResponseMessage res){var t=await res.Content.ReadAsStringAsync();try{return JsonNode.Parse(t) as JsonObject??new JsonObject();}catch(JsonException){return new JsonObject();}}
     private static Exception ApiError(JsonObject root,HttpStatusCode code){return new InvalidOperationException(((root["error"] as JsonObject)?["message"]?.ToString()) ?? $"Server request failed ({(int)code}).");}
     private static bool IsPrivate(string host)=>host.Equals("localhost",StringComparison.OrdinalIgnoreCase)||host=="127.0.0.1"||host.StartsWith("192.168.")||host.StartsWith("10.")||Regex.IsMatch(host,@"^172\.(1[6-9]|2\d|3[01])\.");
 }
