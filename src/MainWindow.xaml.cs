@@ -142,9 +142,9 @@ public partial class MainWindow : Window
         browser.Unloaded += (_, _) => browser.Dispose();
         // Each embedded surface gets its own user-data folder, so the profile and page-library
         // browsers keep separate WebView2 environments.
-        var profileData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModForge","WebView2","ProfileSurface");
+        var profileData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModForge","WebView2","ProfileSurface");
         Directory.CreateDirectory(profileData);
-        var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, profileData);
+        var environment = await CoreWebView2Environment.CreateAsync(null, profileData);
         await browser.EnsureCoreWebView2Async(environment);
         browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
         browser.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
@@ -206,16 +206,16 @@ public partial class MainWindow : Window
         };
         ContentHost.Children.Add(browser);
         browser.Unloaded += (_, _) => browser.Dispose();
-        var data = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModForge","WebView2","PageLibrary");
+        var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModForge","WebView2","PageLibrary");
         Directory.CreateDirectory(data);
-        var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, data);
+        var environment = await CoreWebView2Environment.CreateAsync(null, data);
         await browser.EnsureCoreWebView2Async(environment);
         browser.CoreWebView2.Settings.AreDevToolsEnabled=false; browser.CoreWebView2.Settings.AreDefaultContextMenusEnabled=false;
         browser.CoreWebView2.NavigationStarting += (_,args)=>{ if(_installation is null||!Uri.TryCreate(args.Uri,UriKind.Absolute,out var target)||!Uri.TryCreate(_installation.SiteUrl,UriKind.Absolute,out var own))return; if(string.Equals(target.Scheme,own.Scheme,StringComparison.OrdinalIgnoreCase)&&string.Equals(target.Host,own.Host,StringComparison.OrdinalIgnoreCase)&&target.Port==own.Port)return; args.Cancel=true; OpenExternal(target); };
         // This runs after every successful navigation. Reusing the style element with id
         // mf-studio-embed keeps one element rather than adding a copy each time. Serialize turns
         // the CSS into a quoted, escaped JavaScript string literal.
-        browser.CoreWebView2.NavigationCompleted += async (_,args)=>{ if(!args.IsSuccess){FooterStatus.Text=$"PAGE LIBRARY ERROR // {args.WebErrorStatus}";return;} var css="(()=>{let s=document.getElementById('mf-studio-embed');if(!s){s=document.createElement('style');s.id='mf-studio-embed';document.head.appendChild(s)}s.textContent="+System.Text.Json.JsonSerializer.Serialize(".admin-operator-bar,.site-header,.admin-console-sidebar,.ambient,.site-footer,.composer-edge-tab{display:none!important}html,body{background:#07040c!important;color:#f7f2fa!important}body.admin-control-surface{display:block!important;margin:0!important;padding:0!important}body.admin-control-surface main.admin-workspace{display:block!important;width:100%!important;max-width:none!important;margin:0!important;padding:0!important;background:#07040c!important}.pf-simple-shell{max-width:none!important;padding:18px!important}")+";})()"; await browser.CoreWebView2.ExecuteScriptAsync(css); FooterStatus.Text="PAGE LIBRARY SYNCED // "+DateTime.Now.ToString("T"); };
+        browser.CoreWebView2.NavigationCompleted += async (_,args)=>{ if(!args.IsSuccess){FooterStatus.Text=$"PAGE LIBRARY ERROR // {args.WebErrorStatus}";return;} var css="(()=>{let s=document.getElementById('mf-studio-embed');if(!s){s=document.createElement('style');s.id='mf-studio-embed';document.head.appendChild(s)}s.textContent="+JsonSerializer.Serialize(".admin-operator-bar,.site-header,.admin-console-sidebar,.ambient,.site-footer,.composer-edge-tab{display:none!important}html,body{background:#07040c!important;color:#f7f2fa!important}body.admin-control-surface{display:block!important;margin:0!important;padding:0!important}body.admin-control-surface main.admin-workspace{display:block!important;width:100%!important;max-width:none!important;margin:0!important;padding:0!important;background:#07040c!important}.pf-simple-shell{max-width:none!important;padding:18px!important}")+";})()"; await browser.CoreWebView2.ExecuteScriptAsync(css); FooterStatus.Text="PAGE LIBRARY SYNCED // "+DateTime.Now.ToString("T"); };
         var handoff = await _api.IssueWebHandoffAsync("admin/page-forge.php?native_client=windows");
         browser.CoreWebView2.Navigate(handoff.ToString());
     }, FooterStatus);
